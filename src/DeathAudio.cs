@@ -177,7 +177,7 @@ internal sealed class DeathAudio : IDisposable
         {
             // With no routed RPC, for example offline, the sound falls back to local playback.
             if (Plugin.DeathAudioConfig.Audience.Value ==
-                    DeathAudioAudience.DyingPlayer ||
+                    DeathAudioAudience.DyingPlayerOnly ||
                 ZRoutedRpc.instance == null)
             {
                 Play();

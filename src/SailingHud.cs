@@ -75,9 +75,7 @@ internal sealed class SailingHud : MonoBehaviour
             }
             if (sailingHud != null)
             {
-                // Both fourth-gear variants share the single fourth arrow.
-                sailingHud.fourth.SetActive(activeGear == SailingGear.FourthForward
-                                            || activeGear == SailingGear.FourthReverse);
+                sailingHud.fourth.SetActive(activeGear == SailingGear.Fourth);
                 sailingHud.fifth.SetActive(activeGear == SailingGear.Fifth);
                 sailingHud.reverse.SetActive(activeGear == SailingGear.Reverse);
             }
