@@ -37,10 +37,10 @@ public partial class InventoryGui : MonoBehaviour
         m_animator = GetComponent<Animator>();
     }
 
-    // The close keys hide a shown inventory.
+    // The close keys hide a shown inventory, unless the chat has focus (the keys are typed letters then).
     public void Update()
     {
-        if (m_animator.GetBool("visible") && (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB") ||
+        if (m_animator.GetBool("visible") && (Chat.instance == null || !Chat.instance.HasFocus()) && (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB") ||
             ZInput.GetButtonDown("JoyButtonY") || ZInput.GetButtonDown("Inventory")))
             Hide();
     }
