@@ -86,7 +86,6 @@ namespace UnityEngine
             var v = m_parent is null ? vector : m_parent.InverseTransformVector(vector);
             return Unscale(Quaternion.Inverse(localRotation) * v);
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         private Vector3 Unscale(Vector3 v) => new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
     }
 

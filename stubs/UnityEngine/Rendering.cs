@@ -119,8 +119,6 @@ namespace UnityEngine
     {
         private Dictionary<int, object> values = new();
         private HashSet<string> keywords = new();
-        private Dictionary<string, string> tags = new();
-        private HashSet<string> disabledPasses = new();
         private int queue = -1;
         private Shader m_shader;
         private static readonly int MainTex = Shader.PropertyToID("_MainTex"), MainTexSt = Shader.PropertyToID("_MainTex_ST"), ColorId = Shader.PropertyToID("_Color");
@@ -132,8 +130,6 @@ namespace UnityEngine
             m_shader = source.m_shader;
             name = source.name;
             queue = source.queue;
-            tags = new Dictionary<string, string>(source.tags);
-            disabledPasses = new HashSet<string>(source.disabledPasses);
             CopyPropertiesFromMaterial(source);
         }
 
@@ -173,19 +169,16 @@ namespace UnityEngine
         public Color GetColor(int nameID) => Get<Color>(nameID);
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public Vector4 GetVector(int nameID) => Get<Vector4>(nameID);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => Get<Texture>(nameID);
         public void SetFloatArray(int nameID, float[] values) => this.values[nameID] = (float[])values.Clone();
-        public float[] GetFloatArray(int nameID) => Get<float[]>(nameID)?.ToArray();
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void SetOverrideTag(string tag, string val) => tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out string value) ? value : "";
-        public void SetShaderPassEnabled(string passName, bool enabled) { if (enabled) disabledPasses.Remove(passName); else disabledPasses.Add(passName); }
-        public bool GetShaderPassEnabled(string passName) => !disabledPasses.Contains(passName);
+        // Tags and passes only matter to a renderer, which the stand-in has not.
+        public void SetOverrideTag(string tag, string val) { }
+        public void SetShaderPassEnabled(string passName, bool enabled) { }
 
         // Copies the property values and keywords, not the shader.
         public void CopyPropertiesFromMaterial(Material mat)

@@ -14,7 +14,6 @@ public partial class AudioMan : MonoBehaviour
     private void Awake() => instance = this;
 
     public static float GetSFXVolume() => s_sfxVolume;
-    public static void SetSFXVolume(float vol) => s_sfxVolume = vol;
 
     public AudioListener GetActiveAudioListener()
     {

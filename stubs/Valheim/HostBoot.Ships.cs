@@ -115,9 +115,10 @@ public static partial class HostBoot
         Hull(root, "hullcullider", Vector3.zero, new Vector3(4f, 2f, 12f) * scale);
         Hull(root, "front_collider", new Vector3(0f, 0.5f, 7f) * scale, new Vector3(3f, 2f, 3f) * scale);
         Hull(root, "aft_collider", new Vector3(0f, 0.5f, -7f) * scale, new Vector3(3f, 2f, 3f) * scale);
-        ship.m_mastObject = Child(root, "mast", new Vector3(0f, 1f, 0f) * scale);
+        // The mast object sits at the mast top, its collider reaching down to the deck.
+        ship.m_mastObject = Child(root, "mast", new Vector3(0f, 11f, 0f) * scale);
         BoxCollider mast = ship.m_mastObject.AddComponent<BoxCollider>();
-        mast.center = new Vector3(0f, 5f, 0f) * scale;
+        mast.center = new Vector3(0f, -5f, 0f) * scale;
         mast.size = new Vector3(0.4f, 10f, 0.4f) * scale;
     }
 

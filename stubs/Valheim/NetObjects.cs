@@ -170,28 +170,6 @@ public partial class ZDOMan
     // The world save: the persistent objects, chunk by chunk (each chunk: x, y, depth, its ZDOs).
     public void PrepareSave() => m_saveData = m_objectsByID.Values.Where(zdo => zdo.Persistent).ToList();
 
-    public void SaveAsync(BinaryWriter writer)
-    {
-        var chunks = m_saveData.GroupBy(zdo => ZoneSystem.GetZonesChunk(zdo.GetSectorIndex())).ToList();
-        writer.Write(chunks.Count);
-        foreach (var chunk in chunks)
-        {
-            writer.Write(chunk.Key.x);
-            writer.Write(chunk.Key.y);
-            writer.Write(chunk.Key.depth);
-            writer.Write(chunk.Count());
-            foreach (var zdo in chunk)
-            {
-                var pkg = new ZPackage();
-                zdo.Save(pkg);
-                writer.Write(zdo.m_uid.UserID);
-                writer.Write(zdo.m_uid.ID);
-                writer.Write(pkg.Size());
-                writer.Write(pkg.GetArray());
-            }
-        }
-    }
-
     public void Load(BinaryReader reader, int version) => ReadChunks(reader);
 
     // Chunks saved separately (same layout), loaded on top of the world.

@@ -89,7 +89,9 @@ public sealed class SailingStormTests
         {
             Frame();
             var storm = ship.transform.Find("Sysaro sailing storm");
-            Assert.True(storm.Find("Thor sailing lightning").GetComponent<ParticleSystem>().isPlaying);
+            var lightning = storm.Find("Thor sailing lightning");
+            Assert.True(lightning.GetComponent<ParticleSystem>().isPlaying);
+            Assert.Equal(ship.m_mastObject.transform.position, lightning.position);
             var bolt = storm.GetComponentInChildren<LineRenderer>(true);
             var flash = storm.GetComponentInChildren<Light>(true);
             var solid = ship.GetComponentsInChildren<Collider>().Where(c => !c.isTrigger).ToList();
