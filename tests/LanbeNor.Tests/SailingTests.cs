@@ -204,11 +204,18 @@ public sealed class SailingTests
             Drink();
             Throttle(ship, 4);
             Assert.Equal((999f, 10f), (Plunge(), ship.m_waterImpactDamage));
+            var harmony = new Harmony("tests.throwing-water-force");
+            harmony.Patch(AccessTools.Method(typeof(Ship), "UpdateWaterForce"), new HarmonyMethod(typeof(SailingTests), nameof(Throw)) { priority = Priority.Last });
+            try { Assert.Throws<InvalidOperationException>(() => Steps(ship, 1)); }
+            finally { harmony.UnpatchAll(harmony.Id); }
+            Assert.Equal(10f, ship.m_waterImpactDamage);
             ship.RPC_Stop(0L);
             Assert.Equal(989f, Plunge());
         }
         finally { Cleanup(ship); }
     }
+
+    private static void Throw() => throw new InvalidOperationException();
 
     [Fact]
     public void EngagementEndsByItself()
@@ -232,6 +239,9 @@ public sealed class SailingTests
             Check(() => helm.RPC_ReleaseControl(0L, Me.GetPlayerID()), () => helm.RPC_RequestControl(0L, Me.GetPlayerID()));
             Check(() => ship.m_players.Clear(), () => ship.m_players.Add(Me));
             Check(() => ZNet.instance.SetNetTime(Now + 601), () => Drink());
+            var zdo = ship.GetComponent<ZNetView>().GetZDO();
+            var owner = zdo.GetOwner();
+            Check(() => { zdo.SetOwner(owner + 1); ship.RPC_Backward(0L); zdo.SetOwner(owner); }, () => Throttle(ship, 1));
             Check(() => ship.transform.rotation = Quaternion.AngleAxis(180f, Vector3.forward), () => { });
         }
         finally { Cleanup(ship); }
