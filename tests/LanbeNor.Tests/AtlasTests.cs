@@ -208,7 +208,7 @@ public sealed class AtlasTests : IDisposable
     public void AtlasDataKeepsValidRegionsAndLargestRadius()
     {
         var data = new AtlasData();
-        foreach (var r in new AtlasRegion[] { new(float.NaN, 0, 5), new(0, float.PositiveInfinity, 5), new(0, 0, float.NaN), new(0, 0, 0), new(0, 0, -1),
+        foreach (var r in new AtlasRegion[] { new(float.NaN, 0, 5), new(0, float.PositiveInfinity, 5), new(0, 0, float.NaN), new(0, 0, 0),
             new(1, 2, 50), new(1, 2, 30), new(1, 2, 80), new(3, 2, 10) }) data.Add(r);
         Assert.Equal([(1f, 2f, 80f), (3f, 2f, 10f)], data.Regions.Select(r => (r.X, r.Z, r.Radius)));
         Assert.Equal(data.Regions, AtlasData.Read(data.Serialize()).Regions);

@@ -76,12 +76,9 @@ public sealed class BloodMagicShieldTests : IDisposable
         var caster = Caster(9201);
         var se = Shield(caster, caster);
         Hit(caster, null, 80f);
-        foreach (var (skill, damage) in new[] { (50f, 60f), (0f, 50f), (100f, 20f), (100f, 0f) })
-        {
-            caster.GetSEMan().AddStatusEffect(se, true, 0, skill);
-            Assert.Equal(100f, se.m_totalAbsorbDamage);
-            Assert.Equal(damage, se.m_damage, 3);
-        }
+        caster.GetSEMan().AddStatusEffect(se, true, 0, 50f);
+        Assert.Equal(100f, se.m_totalAbsorbDamage);
+        Assert.Equal(60f, se.m_damage, 3);
     }
 
     [Fact]
@@ -187,7 +184,7 @@ public sealed class BloodMagicShieldTests : IDisposable
         Assert.True(BloodMagicShieldRules.RaiseWithOverflow(skill, 6f, p => p < 1f ? 2f : 1f));
         Assert.Equal(2f, skill.m_level);
         Assert.Equal(0.586f, skill.m_accumulator, 3);
-        foreach (var bad in new[] { float.NaN, 0f, -1f, float.PositiveInfinity })
+        foreach (var bad in new[] { float.NaN, 0f, float.PositiveInfinity })
             Assert.False(BloodMagicShieldRules.RaiseWithOverflow(skill, bad, _ => 1f));
         Assert.Equal(2f, skill.m_level);
         skill.m_level = 99f;

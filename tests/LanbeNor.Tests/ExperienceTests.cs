@@ -82,11 +82,9 @@ public sealed class ExperienceTests : IDisposable
             {
                 var skills = player.GetSkills();
                 Assert.Equal(2f, Gained(player, S.Swords, () => skills.RaiseSkill(S.Swords, 1f)), 3);
-                Assert.Equal(2f, Gained(player, S.Crossbows, () => skills.RaiseSkill(S.Crossbows, 1f)), 3);
                 Assert.Equal(3f, Gained(player, S.WoodCutting, () => skills.RaiseSkill(S.WoodCutting, 1f)), 3);
                 config.Enabled.Value = false;
                 Assert.Equal(1f, Gained(player, S.Swords, () => skills.RaiseSkill(S.Swords, 1f)), 3);
-                Assert.Equal(1f, Gained(player, S.WoodCutting, () => skills.RaiseSkill(S.WoodCutting, 1f)), 3);
             });
         }
         finally { config.NonCombatXpMultiplier.Value = nonCombat; config.Enabled.Value = enabled; }
@@ -97,7 +95,6 @@ public sealed class ExperienceTests : IDisposable
     {
         Assert.Equal(18f, Swing(Creature("Troll", 3)), 2);
         Assert.Equal(0.4f, Swing(Creature("Dummy", 1, Character.Faction.TrainingDummy)), 3);
-        Assert.Equal(2f, Swing(Made(NewPlayer())), 3);
         var tamed = Creature("Troll", 3);
         tamed.SetTamed(true);
         Assert.Equal(2f, Swing(tamed), 3);

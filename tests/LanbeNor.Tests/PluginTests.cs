@@ -39,18 +39,27 @@ public sealed class PluginTests
     [Fact]
     public void OwnedSmelterProcessesAtTheConfiguredSpeed()
     {
-        ZNet.instance.SetNetTime(1000);
-        var smelter = NewSmelter(owned: true);
-        Assert.Equal(250, smelter.GetDeltaTime(), 3);
-        Assert.Equal(10, NewSmelter(owned: false).GetDeltaTime(), 3);
-        Plugin.ProcessingConfig.SpeedMultiplier.Value = 1;
-        try { Assert.Equal(10, NewSmelter(owned: true).GetDeltaTime(), 3); }
-        finally { Plugin.ProcessingConfig.SpeedMultiplier.Value = 25; }
+        ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 1000);
+        try
+        {
+            Assert.Equal(250, NewSmelter(owned: true).GetDeltaTime(), 3);
+            Assert.Equal(10, NewSmelter(owned: false).GetDeltaTime(), 3);
+            Plugin.ProcessingConfig.SpeedMultiplier.Value = 1;
+            Assert.Equal(10, NewSmelter(owned: true).GetDeltaTime(), 3);
+        }
+        finally
+        {
+            Plugin.ProcessingConfig.SpeedMultiplier.Value = 25;
+            foreach (var smelter in made) UnityEngine.Object.DestroyImmediate(smelter);
+        }
     }
 
-    private static Smelter NewSmelter(bool owned)
+    private readonly System.Collections.Generic.List<GameObject> made = new();
+
+    private Smelter NewSmelter(bool owned)
     {
         var holder = new GameObject("smelter", typeof(ZNetView), typeof(Smelter));
+        made.Add(holder);
         var zdo = holder.GetComponent<ZNetView>().GetZDO();
         if (!owned) zdo.SetOwner(ZDOMan.GetSessionID() + 1);
         zdo.Set(ZDOVars.s_startTime, ZNet.instance.GetTime().AddSeconds(-10).Ticks);

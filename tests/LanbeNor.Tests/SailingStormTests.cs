@@ -98,7 +98,7 @@ public sealed class SailingStormTests
             float start = Time.time;
             var strikes = new List<float>();
             var lit = 0;
-            while (Time.time < start + 8f)
+            while (Time.time < start + 8f || flash.enabled)
             {
                 bool was = flash.enabled;
                 Frame();

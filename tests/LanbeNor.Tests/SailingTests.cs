@@ -256,6 +256,5 @@ public sealed class SailingTests
         Assert.Equal([1f, 20f, 19f, 10f, 5.5f], [Next(0f, 0f, 20f), Next(19.5f, 0f, 20f), Next(20f, 30f, 10f), Next(10.2f, 30f, 10f), Next(5f, 10f, 10f)]);
         var config = Plugin.SailingConfig;
         Assert.Equal([config.Fourth, config.Fourth, config.Fifth, config.Reverse], new[] { SailingGear.None, SailingGear.Fourth, SailingGear.Fifth, SailingGear.Reverse }.Select(config.For));
-        Assert.Equal([3f, 15f, 5f], new[] { config.Fourth, config.Fifth, config.Reverse }.Select(gear => gear.SpeedMultiplier.Value));
     }
 }

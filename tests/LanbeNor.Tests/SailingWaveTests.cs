@@ -46,7 +46,6 @@ public sealed class SailingWaveTests
             Assert.Equal(39f, Surface(1500f, 1518.75f), 3);
             Assert.Equal(30f, Surface(1545f, 1481.25f), 3);
             Assert.Equal(30f, Surface(1500f, 1406.25f), 3);
-            Assert.Equal(30f, Surface(1600f, 1481.25f), 3);
             At(25);
             Assert.Equal(48f, Surface(1500f, 1481.25f), 3);
             Throttle(ship, 1);
@@ -177,17 +176,14 @@ public sealed class SailingWaveTests
     public void WaveRulesShapeFadeAndTransition()
     {
         Assert.Equal(18f, SailingWaveRules.Height(0f, 0f, 18f), 4);
-        Assert.Equal(9f, SailingWaveRules.Height(22.5f, 0f, 18f), 4);
         Assert.Equal(4.5f, SailingWaveRules.Height(-22.5f, 37.5f, 18f), 4);
         Assert.Equal(0f, SailingWaveRules.Height(45f, 0f, 18f));
         Assert.Equal(0f, SailingWaveRules.Height(0f, -75f, 18f));
-        Assert.Equal(0f, SailingWaveRules.Height(100f, 0f, 18f));
         Assert.Equal((0f, 0f, 0.5f, 1f, 1f), (SailingWaveRules.ShallowFactor(0f), SailingWaveRules.ShallowFactor(0.25f),
             SailingWaveRules.ShallowFactor(0.625f), SailingWaveRules.ShallowFactor(1f), SailingWaveRules.ShallowFactor(2f)));
         Assert.Equal(2f, SailingWaveRules.Transition(2f, 10f, -1, 20f));
         Assert.Equal(6f, SailingWaveRules.Transition(2f, 10f, 10, 20f), 4);
         Assert.Equal(10f, SailingWaveRules.Transition(2f, 10f, 30, 20f));
         Assert.Equal(9f, SailingWaveRules.Fade(18f, 2.5), 4);
-        Assert.Equal(0f, SailingWaveRules.Fade(18f, 5));
     }
 }

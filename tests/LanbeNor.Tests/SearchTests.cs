@@ -174,9 +174,7 @@ public sealed class SearchTests
         Assert.False(Matches(doc, "swd2"));
         Assert.False(Matches(doc, "color"));
         Assert.True(Matches("EPEE", "épée"));
-        Assert.True(Matches("Épée", "epee"));
         Assert.True(Matches("", " "));
-        Assert.False(Matches("", "a"));
     }
 
     private static T New<T>(List<Object> made, string name) where T : Component

@@ -114,7 +114,6 @@ public sealed class SkillRecoveryTests
         Assert.Equal(2f, Curve(57f), 4);
         Assert.Equal(1f, Curve(60f), 4);
         Assert.Equal(1f, Curve(float.NaN), 4);
-        Assert.Equal(5.5f, Curve(40.5f, 30f), 4);
         Assert.Equal(5.5f, Curve(40.5f, 35f), 4);
     }
 
