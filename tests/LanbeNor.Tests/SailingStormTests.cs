@@ -26,21 +26,14 @@ public sealed class SailingStormTests
     static Ship Engage(Vector3 at, int forwards = 4)
     {
         ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 10);
-        var bag = Me.GetInventory();
-        Me.ConsumeItem(bag, bag.AddItem(ObjectDB.instance.GetItemPrefab(SailingMead.ItemName), 1));
-        var ship = Object.Instantiate(ZNetScene.instance.GetPrefab("VikingShip"), at, Quaternion.identity).GetComponent<Ship>();
-        ship.m_players.Add(Me);
-        ship.m_shipControlls.RPC_RequestControl(0, Me.GetPlayerID());
-        for (int i = 0; i < forwards; i++) ship.RPC_Forward(0);
+        SailingTests.Drink();
+        var ship = SailingTests.NewShip();
+        ship.transform.position = at;
+        SailingTests.Throttle(ship, forwards);
         return ship;
     }
 
-    static void Done(params Ship[] ships)
-    {
-        foreach (var ship in ships) if (ship != null) Object.DestroyImmediate(ship.gameObject);
-        var effect = Me.GetSEMan().GetStatusEffect(SailingMead.EffectName.GetStableHashCode());
-        if (effect != null) { effect.Stop(); Me.GetSEMan().GetStatusEffects().Remove(effect); }
-    }
+    static void Done(params Ship[] ships) => SailingTests.Cleanup(ships);
 
     [Fact]
     public void EngagedShipsBringStormOrFogFreeWeatherNearby()

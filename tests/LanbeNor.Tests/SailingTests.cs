@@ -41,7 +41,7 @@ public sealed class SailingTests
     {
         var effect = Effect;
         if (effect != null) { Me.GetSEMan().GetStatusEffects().Remove(effect); Object.DestroyImmediate(effect); }
-        foreach (var ship in ships) Object.DestroyImmediate(ship.gameObject);
+        foreach (var ship in ships) if (ship != null) Object.DestroyImmediate(ship.gameObject);
         EngineLoop.Frame();
     }
 
