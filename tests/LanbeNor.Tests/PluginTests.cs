@@ -34,6 +34,7 @@ public sealed class PluginTests
         }
         // A reverse patch that was not installed throws NotSupportedException.
         AccessTools.Method(typeof(LegacyBellows), "SendDestroyed").Invoke(null, [ZDOMan.instance]);
+        AccessTools.Method(typeof(SailingWave), "OriginalSurface").Invoke(null, [WaterVolume.Instances[0], Vector3.zero, 1f]);
     }
 
     [Fact]
