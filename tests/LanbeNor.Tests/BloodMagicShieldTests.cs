@@ -62,11 +62,12 @@ public sealed class BloodMagicShieldTests : IDisposable
         var ally = Make<Player>("Player");
         ally.m_playerID = 9102;
         var troll = Make<Character>("Troll");
+        troll.SetLevel(2);
         var shield = Shield(ally, caster);
         shield.SetAttacker(ally);
         shield.SetAttacker(troll);
         Hit(ally, troll, 50f);
-        Assert.Equal(11f, Skill(caster).m_level);
+        Assert.Equal(14f, Skill(caster).m_level);
         Assert.Equal(0f, Skill(ally).m_level);
     }
 
@@ -161,6 +162,8 @@ public sealed class BloodMagicShieldTests : IDisposable
         se.m_ttl = 0f;
         Hit(caster, null, 39.9f);
         Assert.Equal("1%", se.GetIconText());
+        se.m_levelUpSkillOnBreak = Skills.SkillType.None;
+        Assert.Equal("", se.GetIconText());
     }
 
     [Fact]
@@ -184,6 +187,8 @@ public sealed class BloodMagicShieldTests : IDisposable
         Assert.True(BloodMagicShieldRules.RaiseWithOverflow(skill, 6f, p => p < 1f ? 2f : 1f));
         Assert.Equal(2f, skill.m_level);
         Assert.Equal(0.586f, skill.m_accumulator, 3);
+        Assert.False(BloodMagicShieldRules.RaiseWithOverflow(skill, 1f, p => p > 2.1f ? 2f : 1f));
+        Assert.Equal(1.586f, skill.m_accumulator, 3);
         foreach (var bad in new[] { float.NaN, 0f, float.PositiveInfinity })
             Assert.False(BloodMagicShieldRules.RaiseWithOverflow(skill, bad, _ => 1f));
         Assert.Equal(2f, skill.m_level);

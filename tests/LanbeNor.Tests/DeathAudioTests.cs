@@ -39,15 +39,15 @@ public sealed class DeathAudioTests : IDisposable
     }
 
     // The local player dies; a relay in front of the game's routed rpc records what is announced.
-    private void LocalDeath()
+    private void LocalDeath(bool mine = true)
     {
         bool online = ZRoutedRpc.instance != null;
         if (online) new ZRoutedRpc().Register<Vector3>(Rpc, (_, at) => { sent.Add(at); routed.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc, at); });
         var local = Player.m_localPlayer;
         var dying = Object.Instantiate(ZNetScene.instance.GetPrefab("Player")).GetComponent<Player>();
         dying.transform.position = new Vector3(7, 0, 3);
-        Player.m_localPlayer = dying;
-        try { dying.OnDeath(); }
+        if (mine) Player.m_localPlayer = dying;
+        try { dying.OnDeath(); dying.OnDeath(); }
         finally
         {
             Object.DestroyImmediate(dying.gameObject);
@@ -111,6 +111,11 @@ public sealed class DeathAudioTests : IDisposable
         {
             Assert.Equal(1, Heard(peer, 50f));
             Assert.Equal(0, Heard(peer, 150f));
+            Assert.Equal(1, Heard(net, 150f));
+            played.Clear();
+            LocalDeath(false);
+            Assert.Empty(played);
+            Assert.Empty(sent);
             Plugin.DeathAudioConfig.Audience.Value = DeathAudioAudience.DyingPlayerOnly;
             Assert.Equal(0, Heard(peer, 50f));
             played.Clear();

@@ -46,6 +46,7 @@ public sealed class SailingStormTests
         EnvMan.instance = env;
         Assert.Contains(host.LogSince(mark), l => l.EndsWith("Could not register fog-free sailing weather: native Clear environment missing."));
         Ship fourth = null, fifth = null;
+        MistEmitter mist = null;
         try
         {
             Assert.Null(Weather());
@@ -56,6 +57,9 @@ public sealed class SailingStormTests
             fourth.transform.position = Sea(20);
             fifth = Engage(Sea(-20), 5);
             var fog = env.m_environments[0].m_psystems.Select(p => p.GetComponentInChildren<ParticleSystem>(true)).ToList();
+            mist = env.m_environments[0].m_psystems[2].GetComponent<MistEmitter>();
+            mist.m_psystem = new GameObject("mist").AddComponent<ParticleSystem>();
+            fog.Add(mist.m_psystem);
             fog.ForEach(p => p.Emit(10));
             Frame();
             Assert.Equal(SailingWeather.ClearEnvironment, Weather());
@@ -63,12 +67,19 @@ public sealed class SailingStormTests
             Me.SetIntro(true);
             Assert.Null(Weather());
             Me.SetIntro(false);
+            var up = Vector3.up * 3100f;
+            (Me.transform.position, fifth.transform.position) = (Me.transform.position + up, fifth.transform.position + up);
+            try { Assert.Null(Weather()); } finally { Me.transform.position -= up; }
             var zone = new GameObject("zone", typeof(BoxCollider), typeof(EnvZone)).GetComponent<EnvZone>();
             (zone.transform.position, zone.m_environment) = (Me.transform.position, "Misty");
             try { Assert.Equal("Misty", Weather()); }
             finally { Object.DestroyImmediate(zone.gameObject); }
+            fourth.RPC_Stop(0);
+            Assert.Null(Weather());
+            SailingTests.Throttle(fourth, -2);
+            Assert.Equal("ThunderStorm", Weather());
         }
-        finally { Me.SetIntro(false); Done(fourth, fifth); }
+        finally { Me.SetIntro(false); if (mist) { Object.DestroyImmediate(mist.m_psystem.gameObject); mist.m_psystem = mist.GetComponentInChildren<ParticleSystem>(true); } Done(fourth, fifth); }
     }
 
     [Fact]
@@ -187,6 +198,10 @@ public sealed class SailingStormTests
             Assert.Equal((0.5f, 0f), (MathF.Round(music.volume, 2), game.volume));
             Frame(76);
             Assert.Equal(1f, music.volume);
+            ship.transform.position += Vector3.forward * 100f;
+            Frame();
+            Assert.Equal(MusicMan.m_masterMusicVolume, game.volume);
+            ship.transform.position -= Vector3.forward * 100f;
             ship.RPC_Stop(0);
             Frame(50);
             Assert.Equal(0f, game.volume);

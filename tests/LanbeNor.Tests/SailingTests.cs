@@ -105,9 +105,15 @@ public sealed class SailingTests
             dead.SetValue(Me, true);
             Assert.False(SailingMead.CanSteer(ship));
             dead.SetValue(Me, false);
+            ship.m_players.Clear();
+            Assert.False(SailingMead.CanSteer(ship));
+            ship.m_players.Add(Me);
+            Assert.True(SailingMead.CanSteer(ship));
             ship.m_shipControlls.RPC_ReleaseControl(0L, Me.GetPlayerID());
             Assert.False(SailingMead.CanSteer(ship));
 
+            effect.m_time = effect.m_ttl - 0.5f;
+            EngineLoop.Frame();
             effect.m_time = effect.m_ttl;
             EngineLoop.Frame();
             Assert.Equal((0d, null), (Expiry, Effect));
@@ -135,8 +141,11 @@ public sealed class SailingTests
             ZNet.instance.SetNetTime(Now + 1);
             Drink();
             Expect(1, SailingGear.Fourth, Ship.Speed.Full);
-            Assert.Equal(BitConverter.DoubleToInt64Bits(Now), sailing.Engagement);
+            long engaged = BitConverter.DoubleToInt64Bits(Now);
+            Assert.Equal(engaged, sailing.Engagement);
+            ZNet.instance.SetNetTime(Now + 1);
             Expect(1, SailingGear.Fifth, Ship.Speed.Full);
+            Assert.Equal(engaged, sailing.Engagement);
             Assert.Equal(5, ship.GetComponent<ZNetView>().GetZDO().GetInt("evtetia.sysaro.tweaks.sailing-gear".GetStableHashCode()));
             Expect(-1, SailingGear.Fourth, Ship.Speed.Full);
             Expect(-1, SailingGear.None, Ship.Speed.Full);
@@ -256,5 +265,6 @@ public sealed class SailingTests
         Assert.Equal([1f, 20f, 19f, 10f, 5.5f], [Next(0f, 0f, 20f), Next(19.5f, 0f, 20f), Next(20f, 30f, 10f), Next(10.2f, 30f, 10f), Next(5f, 10f, 10f)]);
         var config = Plugin.SailingConfig;
         Assert.Equal([config.Fourth, config.Fourth, config.Fifth, config.Reverse], new[] { SailingGear.None, SailingGear.Fourth, SailingGear.Fifth, SailingGear.Reverse }.Select(config.For));
+        Assert.Equal([3f, 15f, 5f], new[] { config.Fourth, config.Fifth, config.Reverse }.Select(gear => gear.SpeedMultiplier.Value));
     }
 }

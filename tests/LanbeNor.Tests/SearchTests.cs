@@ -54,6 +54,9 @@ public sealed class SearchTests
             Assert.Equal(["Bronze sword", "Bronze axe", "Club"], Listed());
             Assert.Equal(["Bronze sword"], Type("swd"));
             Assert.Equal(["Bronze sword", "Bronze axe"], Type("bronze wood"));
+            Assert.Equal(["Bronze sword", "Bronze axe"], Type("wb1"));
+            Assert.Equal(["Club"], Type("blunt 3"));
+            Assert.Empty(Type("club3"));
             Assert.Empty(Type("resin"));
             player.m_knownMaterial.Add("Resin");
             Assert.Equal(["Club"], Type("resin 1"));
@@ -81,6 +84,11 @@ public sealed class SearchTests
             EngineLoop.Frame();
             Assert.Equal((false, false, false), (Visible, Box.isFocused, Chat.instance.HasFocus()));
             Assert.Equal(("", 1), (Box.text, Listed().Length));
+            Gui.Show();
+            EngineLoop.Frame();
+            ZInput.Press("JoyButtonB");
+            EngineLoop.Frame();
+            Assert.False(Visible);
         }
         finally { Gui.Hide(); Box.text = ""; }
     }
@@ -94,6 +102,8 @@ public sealed class SearchTests
         {
             on => Menu.instance.m_root.SetActive(on), on => Console.instance.m_chatWindow.SetActive(on),
             on => Gui.m_splitDialog.gameObject.SetActive(on), on => Gui.IsSkillsPanelOpen = on,
+            on => Gui.m_variantDialog.gameObject.SetActive(on), on => TextInput.instance.m_panel.SetActive(on),
+            on => UnifiedPopup.instance.popupUIParent.SetActive(on), on => TextViewer.instance.m_root.SetActive(on),
             on => { chat.m_chatWindow.SetActive(on); if (on) chat.m_input.ActivateInputField(); },
             on => { field.gameObject.SetActive(on); if (on) field.Select(); },
         };
@@ -141,7 +151,7 @@ public sealed class SearchTests
             Assert.Equal("Wood wall\n\nWorkbench\nWood 2", wall.LocalizedSearchTerms.Single());
             build.m_searchField.text = "wd wll";
             Assert.Equal((true, false), (wall.gameObject.activeSelf, floor.gameObject.activeSelf));
-            build.m_searchField.text = "stone 4";
+            build.m_searchField.text = "floor 4";
             Assert.Equal((false, true), (wall.gameObject.activeSelf, floor.gameObject.activeSelf));
             build.m_searchField.text = " ";
             Assert.Equal((true, true), (wall.gameObject.activeSelf, floor.gameObject.activeSelf));
@@ -209,6 +219,7 @@ public sealed class SearchTests
             recipe.m_item = Item(made, name);
             recipe.m_craftingStation = onlyOne ? null : Workbench;
             recipe.m_requireOnlyOneIngredient = onlyOne;
+            (recipe.m_amount, recipe.m_item.m_itemData.m_shared.m_description) = onlyOne ? (3, "blunt") : (1, "");
             recipe.m_resources = needs.Select(n => new Piece.Requirement { m_resItem = n.item, m_amount = n.amount }).ToArray();
             ObjectDB.instance.m_recipes.Add(recipe);
             Player.m_localPlayer.m_knownRecipes.Add(name);
