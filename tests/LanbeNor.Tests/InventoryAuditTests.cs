@@ -57,7 +57,7 @@ public sealed class InventoryAuditTests
     public void JoinStoresTheFirstSnapshotWithoutLogging()
     {
         var mark = host.Mark();
-        Play("join", _ => Join(), I("Wood", 40), I("SwordBronze", 1, 2));
+        for (var n = 0; n < 2; n++) Play("join", _ => Join(), I("Wood", 40), I("SwordBronze", 1, 2));
         Assert.Equal([I("SwordBronze", 1, 2), I("Wood", 40)], Read("join") is { Clean: false } s ? s.Items : null);
         Assert.DoesNotContain(host.LogSince(mark), line => line.Contains("Inventory"));
     }
@@ -83,11 +83,16 @@ public sealed class InventoryAuditTests
             Assert.Single(Read("cp").Items);
             EngineLoop.Frames(3, 0.5f);
             Assert.Equal(2, Read("cp").Items.Count);
+            Carry(I("Flint", 1));
+            EngineLoop.Frames(7, 0.5f);
+            Assert.Equal(2, Read("cp").Items.Count);
+            EngineLoop.Frames(2, 0.5f);
+            Assert.Equal(3, Read("cp").Items.Count);
         }, I("Wood", 40));
         var at = Read("cp").CapturedUtc.ToString("o");
         var mark = host.Mark();
         Play("cp", _ => Join(), I("Wood", 50), I("Stone", 5));
-        Assert.Contains(Changed("cp", "potentially stale at " + at, "+10 \"Wood\" (quality 1)"), host.LogSince(mark));
+        Assert.Contains(Changed("cp", "potentially stale at " + at, "-1 \"Flint\" (quality 1), +10 \"Wood\" (quality 1)"), host.LogSince(mark));
     }
 
     [Fact]
@@ -194,7 +199,7 @@ public sealed class InventoryAuditTests
         var read = InventoryAudit.ReadReport(P(K.Logout, 3, 42, "Ragnar", I("Wood", 2)), out var kind, out var number, out var id, out var name);
         Assert.Equal((K.Logout, 3, 42L, "Ragnar", true, I("Wood", 2)), (kind, number, id, name, read.Clean, read.Items.Single()));
         var many = Enumerable.Range(0, 4097).Select(i => I("i" + i, 1)).ToArray();
-        Assert.Equal(4096, InventoryAudit.ReadReport(P(K.Join, 1, 42, "R", many[1..]), out _, out _, out _, out _).Items.Count);
+        Assert.Equal(4096, InventoryAudit.ReadReport(P(K.Join, 1, 42, new('x', 256), [.. many[2..], I(new('y', 256), 1)]), out _, out _, out _, out _).Items.Count);
         foreach (var bad in new[] { P((K)3, 1, 42, "R"), P(K.Join, 0, 42, "R"), P(K.Join, 1, 0, "R"),
             P(K.Join, 1, 42, new string('x', 257)), P(K.Join, 1, 42, "R", I(new string('x', 257), 1)), P(K.Join, 1, 42, "R", many) })
             Assert.Throws<InvalidDataException>(() => InventoryAudit.ReadReport(bad, out _, out _, out _, out _));
