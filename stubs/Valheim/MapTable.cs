@@ -6,6 +6,11 @@ public partial class MapTable : MonoBehaviour
 {
     public bool[] m_explored;
 
+    // The game's Start joins the table's read and write switches; the stand-in's are called directly.
+    private void Start()
+    {
+    }
+
     public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item)
     {
         if (item != null || m_explored == null) return false;

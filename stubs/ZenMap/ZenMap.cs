@@ -1,5 +1,6 @@
 // Replacement of the ZenMap plugin: in no-map play a map table shows its region (a radius growing with the
-// table's age) in a location view, and the Map key shows the last region again.
+// table's age, counted from its first start on its owner) in a location view, and the Map key shows the last
+// region again.
 using System;
 using BepInEx;
 using HarmonyLib;
@@ -34,6 +35,13 @@ namespace ZenMap
         {
             var days = (float)(TimeElapsedSeconds(table) / EnvMan.instance.m_dayLengthSec);
             return new MapLocation { Position = table.transform.position, Radius = Mathf.Clamp(MinRadius + RadiusPerDay * days, MinRadius, MaxRadius) };
+        }
+
+        // A table starts charting when it first starts on the peer that owns it.
+        public static void MapTable_Start(MapTable table)
+        {
+            var zdo = table.GetComponent<ZNetView>().GetZDO();
+            if (zdo.IsOwner() && zdo.GetLong(EpochKey) == 0L) zdo.Set(EpochKey, BitConverter.DoubleToInt64Bits(ZNet.instance.GetTimeSeconds()));
         }
 
         // The Map key toggles the location view of the last table read; outside no-map play the game's map handles it.
@@ -95,6 +103,12 @@ namespace ZenMap
             var map = Minimap.instance;
             if (map != null && map.m_mode == Minimap.MapMode.Large) map.SetMapMode(Minimap.MapMode.None);
         }
+    }
+
+    [HarmonyPatch(typeof(MapTable), "Start")]
+    internal static class StartPatch
+    {
+        private static void Postfix(MapTable __instance) => Map.MapTable_Start(__instance);
     }
 
     [HarmonyPatch(typeof(MapTable), nameof(MapTable.OnRead))]

@@ -52,14 +52,15 @@ public sealed class AtlasTests : IDisposable
     private static void Shown() => Assert.All(Overlays(), o => Assert.True(o.activeSelf));
     private static AtlasRegion Saved() => Assert.Single(AtlasData.Read(Data[Key]).Regions);
 
+    // Places a table and lets it start, then advances the clock by its age; a table with no age is another peer's.
     private MapTable Table(float x, float z, double? age)
     {
-        var now = ZNet.instance.GetTimeSeconds() + 5000;
-        ZNet.instance.SetNetTime(now);
-        var table = new GameObject("piece_cartographytable", typeof(ZNetView), typeof(MapTable));
+        ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 5000);
+        var table = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_cartographytable"), start + new Vector3(x, 0, z), Quaternion.identity);
         made.Add(table);
-        table.transform.position = start + new Vector3(x, 0, z);
-        if (age is { } a) table.GetComponent<ZNetView>().GetZDO().Set("Zen_EpochStart".GetStableHashCode(), BitConverter.DoubleToInt64Bits(now - a));
+        if (age == null) table.GetComponent<ZNetView>().GetZDO().SetOwner(ZDOMan.GetSessionID() + 1);
+        EngineLoop.Frame();
+        ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + (age ?? 0));
         return table.GetComponent<MapTable>();
     }
 
