@@ -54,7 +54,7 @@ internal static class BloodMagicShieldRules
 
         // Clamped to 0..1 so overkill damage or negative damage cannot report outside 0..100.
         double remaining = Math.Max(0d,
-            Math.Min(1d, 1d - (damage / capacity)));
+            Math.Min(1d, ((double)capacity - damage) / capacity));
         // Rounds up, so any remaining sliver shows as at least 1 percent. 0.001 remaining gives 1.
         return (int)Math.Ceiling(100 * remaining);
     }

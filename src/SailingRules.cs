@@ -37,9 +37,9 @@ internal static class SailingRules
         // Step size depends on the gap at activation, so acceleration takes the configured seconds
         // regardless of the current speed.
         float range = Math.Abs(target - initial);
-        // With equal initial and target, the target itself sets the rate. Example: 0 to 20 over 20
+        // With equal initial and target, the target's size sets the rate. Example: 0 to 20 over 20
         // seconds moves 1 per second.
-        float perSecond = (range > 0f ? range : target) / seconds;
+        float perSecond = (range > 0f ? range : Math.Abs(target)) / seconds;
         float step = perSecond * dt;
         return current < target
             ? Math.Min(target, current + step)

@@ -170,7 +170,7 @@ namespace LanbeNor
             // collider extends far above it.
             var target = (mast.Length > 0 && random.NextDouble() < 0.5
                 ? mast.OrderByDescending(collider => collider.bounds.max.y).First()
-                : hull.First(collider => collider.name == "hullcullider")).bounds;
+                : hull.FirstOrDefault(collider => collider.name == "hullcullider") ?? hull[0]).bounds;
             // The ray starts 1 m above the highest ship collider so it cannot begin inside any of
             // them.
             var above = target.center; above.y = shipColliders.Max(collider => collider.bounds.max.y) + 1f;

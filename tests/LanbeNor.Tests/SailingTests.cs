@@ -262,7 +262,7 @@ public sealed class SailingTests
         string[] ships = ["VikingShip", "VikingShip_Ashlands", "Karve"];
         Assert.Equal([9.632072f, 8.891129f, 0f, 3.1745f, 2.5128f, 0f], ships.Select(SailingRules.ReferenceSpeed).Concat(ships.Select(SailingRules.ReverseReferenceSpeed)));
         float Next(float current, float initial, float target) => SailingRules.NextSpeed(current, initial, target, 20f, 1f);
-        Assert.Equal([1f, 20f, 19f, 10f, 5.5f], [Next(0f, 0f, 20f), Next(19.5f, 0f, 20f), Next(20f, 30f, 10f), Next(10.2f, 30f, 10f), Next(5f, 10f, 10f)]);
+        Assert.Equal([1f, 20f, 19f, 10f, 5.5f, -5f], [Next(0f, 0f, 20f), Next(19.5f, 0f, 20f), Next(20f, 30f, 10f), Next(10.2f, 30f, 10f), Next(5f, 10f, 10f), Next(-5f, -5f, -5f)]);
         var config = Plugin.SailingConfig;
         Assert.Equal([config.Fourth, config.Fourth, config.Fifth, config.Reverse], new[] { SailingGear.None, SailingGear.Fourth, SailingGear.Fifth, SailingGear.Reverse }.Select(config.For));
         Assert.Equal([3f, 15f, 5f], new[] { config.Fourth, config.Fifth, config.Reverse }.Select(gear => gear.SpeedMultiplier.Value));
